@@ -6,7 +6,6 @@ using System.IO;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using PELSANIA.RALSAVEL.Common.Context;
-using PELSANIA.RALSAVEL.Paczki.SQL;
 using PELSANIA.RALSAVEL.Common.Utils;
 using PELSANIA.RALSAVEL.Paczki.UI;
 using AppContext = PELSANIA.RALSAVEL.Common.Context.AppContext;

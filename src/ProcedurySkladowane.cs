@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Windows;
+using System.Windows.Forms;
 
 namespace PELSANIA.RALSAVEL.Paczki.Core
 {
@@ -469,7 +469,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Błąd pobrania danych z bazy:\r\n" + ex.Message, "Błąd", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Błąd pobrania danych z bazy:\r\n" + ex.Message, "Błąd", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return result;
         }

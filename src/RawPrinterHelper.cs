@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing.Printing;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Windows;
+using System.Windows.Forms;
 
 namespace PELSANIA.RALSAVEL.Paczki.Core
 {
@@ -25,7 +25,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Błąd podczas pobierania listy drukarek:\r\n" + ex.Message, "Błąd", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Błąd podczas pobierania listy drukarek:\r\n" + ex.Message, "Błąd", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return IL;
         }
