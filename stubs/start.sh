@@ -1,0 +1,37 @@
+#!/usr/bin/env bash
+# Installs what the stand-ins need and starts them (each once; a second call only checks):
+#   SQL Server stand-in (sqlserver.py over stubs/run/paczki.db) on 127.0.0.1:1433.
+# The database is made from schema.sql and demo.sql when stubs/run/paczki.db is missing.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+run="$here/run"
+mkdir -p "$run"
+
+need=()
+for p in mono-complete xvfb xauth locales python3 sqlite3; do
+    dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
+done
+if [ ${#need[@]} -gt 0 ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends "${need[@]}" >/dev/null
+fi
+if ! locale -a | grep -qi '^pl_PL.utf8$'; then
+    sed -i 's/^# *pl_PL.UTF-8/pl_PL.UTF-8/' /etc/locale.gen
+    locale-gen >/dev/null
+fi
+
+listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+start() {  # start PORT NAME COMMAND...
+    local port=$1 name=$2; shift 2
+    listening "$port" && return 0
+    nohup "$@" >"$run/$name.log" 2>&1 &
+    for _ in $(seq 50); do listening "$port" && return 0; sleep 0.2; done
+    echo "$name did not start, see $run/$name.log" >&2; return 1
+}
+
+if [ ! -f "$run/paczki.db" ]; then
+    sqlite3 "$run/paczki.db" < "$here/schema.sql"
+    sqlite3 "$run/paczki.db" < "$here/demo.sql"
+fi
+start 1433 sqlserver /usr/bin/python3 "$here/sqlserver.py" "$run/paczki.db" 1433
+echo "stand-ins running"

@@ -1,0 +1,85 @@
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Paczki.Tests
+{
+    /// <summary>
+    /// The ERP's side of a test: company 1, user 1 in object 1 of the stand-in's demo data, SQL
+    /// straight to the stand-in, and answers to the modal boxes that a job opens.
+    /// </summary>
+    internal static class Stanowisko
+    {
+        public const string Polaczenie = "Server=127.0.0.1,1433;User ID=paczki;Password=paczki";
+
+        public static object Sql(string sql, params object[] wartosci)
+        {
+            using (SqlConnection cn = new SqlConnection(Polaczenie))
+            using (SqlCommand cmd = new SqlCommand(sql, cn))
+            {
+                for (int i = 0; i < wartosci.Length; i++)
+                    cmd.Parameters.AddWithValue("@p" + i, wartosci[i]);
+                cn.Open();
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        public static void Zaznacz(params int[] paczki)
+        {
+            Sql("delete from ZAZNACZONE where ID_SESJI = 1");
+            foreach (int id in paczki)
+                Sql("insert into ZAZNACZONE (ID, ID_SESJI) values (@p0, 1)", id);
+        }
+
+        public static void UstawParametr(string kod, string wartosc)
+        {
+            Sql("update PARAM_KONF set WARTOSC = @p1 where TYP = 'u' and ID_OBIEKTU = 1 and KOD = @p0", kod, wartosc);
+        }
+
+        public static byte[] Etykieta(int idPaczki)
+        {
+            return (byte[])Sql("select ETYKIETA from AUK_PACZKA where ID_PACZKI = @p0", idPaczki);
+        }
+
+        public static string NowyFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "paczki-testy", Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// While it lives, every modal window that opens on this thread is closed with the given
+        /// result, after najpierw has had it (for example to pick a list item); Odpowiedzi counts them.
+        /// </summary>
+        public sealed class Odpowiedz : IDisposable
+        {
+            private readonly Timer timer = new Timer { Interval = 200 };
+            public int Odpowiedzi { get; private set; }
+
+            public Odpowiedz(DialogResult odpowiedz, Action<Form> najpierw = null)
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form okno in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    {
+                        Odpowiedzi++;
+                        najpierw?.Invoke(okno);
+                        okno.DialogResult = odpowiedz;
+                    }
+                };
+                timer.Start();
+            }
+
+            public void Dispose()
+            {
+                timer.Dispose();
+            }
+        }
+    }
+}
