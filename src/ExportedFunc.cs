@@ -480,6 +480,8 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             if (zaznaczone.Rows.Count == 0)
             {
                 fm.SetText("Nie znaleziono etykiet do wydrukowania", "Nie wykonano wydruku");
+                fm.ShowDialog();
+                fm.Dispose();
                 return string.Empty;
             }
             

@@ -1,6 +1,10 @@
 #!/usr/bin/env bash
 # Installs what the stand-ins need and starts them (each once; a second call only checks):
-#   SQL Server stand-in (sqlserver.py over stubs/run/paczki.db) on 127.0.0.1:1433.
+#   SQL Server stand-in (sqlserver.py over stubs/run/paczki.db) on 127.0.0.1:1433;
+#   the spooler stand-in (winspool.c), built and installed as /usr/local/lib/libwinspool.Drv.so;
+#   cupsd with the queues Termiczna (thermal labels, the default) and Biurowa (office, PDF),
+#   each socket://127.0.0.1:PORT with a printer stand-in (printers.py) saving every job
+#   to stubs/run/drukarki/<queue>/.
 # The database is made from schema.sql and demo.sql when stubs/run/paczki.db is missing.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -8,7 +12,7 @@ run="$here/run"
 mkdir -p "$run"
 
 need=()
-for p in mono-complete xvfb xauth locales python3 sqlite3; do
+for p in mono-complete xvfb xauth locales python3 sqlite3 gcc libc6-dev cups cups-client cups-bsd libcups2-dev; do
     dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -34,4 +38,16 @@ if [ ! -f "$run/paczki.db" ]; then
     sqlite3 "$run/paczki.db" < "$here/demo.sql"
 fi
 start 1433 sqlserver /usr/bin/python3 "$here/sqlserver.py" "$run/paczki.db" 1433
+
+if [ "$here/winspool.c" -nt /usr/local/lib/libwinspool.Drv.so ]; then
+    gcc -shared -fPIC -O2 -o /usr/local/lib/libwinspool.Drv.so "$here/winspool.c" -lcups
+    ldconfig
+fi
+start 9101 printers /usr/bin/python3 "$here/printers.py" "$run/drukarki" Termiczna:9101 Biurowa:9102
+lpstat -r >/dev/null 2>&1 || cupsd
+for _ in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
+for q in Termiczna:9101 Biurowa:9102; do
+    lpstat -p "${q%%:*}" >/dev/null 2>&1 || lpadmin -p "${q%%:*}" -E -v "socket://127.0.0.1:${q##*:}"
+done
+lpadmin -d Termiczna
 echo "stand-ins running"

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
@@ -44,6 +45,28 @@ namespace Paczki.Tests
         public static byte[] Etykieta(int idPaczki)
         {
             return (byte[])Sql("select ETYKIETA from AUK_PACZKA where ID_PACZKI = @p0", idPaczki);
+        }
+
+        /// <summary>
+        /// Waits until the printer stand-in behind the CUPS queue has saved ile jobs that were not
+        /// in przed, and returns their bytes in the order they came.
+        /// </summary>
+        public static List<byte[]> Wydruki(string drukarka, string[] przed, int ile)
+        {
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "run", "drukarki", drukarka);
+            for (int i = 0; i < 100; i++)
+            {
+                string[] nowe = Directory.GetFiles(folder).Except(przed).OrderBy(f => f).ToArray();
+                if (nowe.Length >= ile)
+                    return nowe.Select(File.ReadAllBytes).ToList();
+                System.Threading.Thread.Sleep(200);
+            }
+            throw new TimeoutException("drukarka " + drukarka + " nie dostała " + ile + " wydruków");
+        }
+
+        public static string[] Pliki(string drukarka)
+        {
+            return Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "run", "drukarki", drukarka));
         }
 
         public static string NowyFolder()
