@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using System;
+using System.Configuration;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -53,6 +54,8 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             {
                 url = "https://sandbox-api-shipx-pl.easypack24.net";
             }
+            // The host's appSettings key ShipXUrl, when set, points the requests elsewhere.
+            url = ConfigurationManager.AppSettings["ShipXUrl"] ?? url;
 
             client = new RestClient(url);
 

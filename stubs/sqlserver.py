@@ -34,8 +34,9 @@ def us_varchar(s):
     return struct.pack('<H', len(s)) + s.encode('utf-16le')
 
 
-def done(token=0xFD, status=0, rows=0):
-    return struct.pack('<BHHQ', token, status, 0xC1, rows)
+def done(token=0xFD, status=0, rows=0, command=0xC1):
+    """DONE, DONEINPROC or DONEPROC; SqlClient counts rows only of a command other than SELECT (0xC1)."""
+    return struct.pack('<BHHQ', token, status, command, rows)
 
 
 def plp(data):
@@ -306,7 +307,7 @@ class Session(socketserver.BaseRequestHandler):
         if cur.description:
             rows = cur.fetchall()
             return result_set([d[0] for d in cur.description], rows) + done(token, 0x0010 | (0x0001 if token != 0xFD else 0), len(rows))
-        return done(token, 0x0010 | (0x0001 if token != 0xFD else 0), max(cur.rowcount, 0))
+        return done(token, 0x0010 | (0x0001 if token != 0xFD else 0), max(cur.rowcount, 0), 0xC3)
 
     def batch(self, data):
         sql = data[struct.unpack_from('<I', data)[0]:].decode('utf-16le')

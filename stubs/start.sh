@@ -4,7 +4,8 @@
 #   the spooler stand-in (winspool.c), built and installed as /usr/local/lib/libwinspool.Drv.so;
 #   cupsd with the queues Termiczna (thermal labels, the default) and Biurowa (office, PDF),
 #   each socket://127.0.0.1:PORT with a printer stand-in (printers.py) saving every job
-#   to stubs/run/drukarki/<queue>/.
+#   to stubs/run/drukarki/<queue>/;
+#   the ShipX API stand-in (shipx.py over shipx_points.json) on 127.0.0.1:8081.
 # The database is made from schema.sql and demo.sql when stubs/run/paczki.db is missing.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -43,6 +44,7 @@ if [ "$here/winspool.c" -nt /usr/local/lib/libwinspool.Drv.so ]; then
     gcc -shared -fPIC -O2 -o /usr/local/lib/libwinspool.Drv.so "$here/winspool.c" -lcups
     ldconfig
 fi
+start 8081 shipx /usr/bin/python3 "$here/shipx.py" "$here/shipx_points.json" 8081
 start 9101 printers /usr/bin/python3 "$here/printers.py" "$run/drukarki" Termiczna:9101 Biurowa:9102
 lpstat -r >/dev/null 2>&1 || cupsd
 for _ in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
