@@ -46,8 +46,9 @@ if [ "$here/winspool.c" -nt /usr/local/lib/libwinspool.Drv.so ]; then
 fi
 start 8081 shipx /usr/bin/python3 "$here/shipx.py" "$here/shipx_points.json" 8081
 start 9101 printers /usr/bin/python3 "$here/printers.py" "$run/drukarki" Termiczna:9101 Biurowa:9102
-lpstat -r >/dev/null 2>&1 || cupsd
-for _ in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
+cups_up() { lpstat -r 2>/dev/null | grep -q 'scheduler is running'; }
+cups_up || cupsd
+for _ in $(seq 50); do cups_up && break; sleep 0.2; done
 for q in Termiczna:9101 Biurowa:9102; do
     lpstat -p "${q%%:*}" >/dev/null 2>&1 || lpadmin -p "${q%%:*}" -E -v "socket://127.0.0.1:${q##*:}"
 done
