@@ -13,7 +13,7 @@ run="$here/run"
 mkdir -p "$run"
 
 need=()
-for p in mono-complete xvfb xauth locales python3 sqlite3 gcc libc6-dev cups cups-client cups-bsd libcups2-dev; do
+for p in mono-complete xvfb xauth locales python3 sqlite3 gcc libc6-dev cups cups-client cups-bsd libcups2-dev xdotool; do
     dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then
