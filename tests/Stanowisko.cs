@@ -53,10 +53,9 @@ namespace Paczki.Tests
         /// </summary>
         public static List<byte[]> Wydruki(string drukarka, string[] przed, int ile)
         {
-            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "run", "drukarki", drukarka);
             for (int i = 0; i < 100; i++)
             {
-                string[] nowe = Directory.GetFiles(folder).Except(przed).OrderBy(f => f).ToArray();
+                string[] nowe = Pliki(drukarka).Except(przed).OrderBy(f => f).ToArray();
                 if (nowe.Length >= ile)
                     return nowe.Select(File.ReadAllBytes).ToList();
                 System.Threading.Thread.Sleep(200);
