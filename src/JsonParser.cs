@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
@@ -51,15 +52,16 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
         public int InsertIntoDB(bool wgPrzewoznika, string kodOperatora)
         {
             int zapisane = 0;
+            Func<PointData, string> przewoznikPunktu = p => (wgPrzewoznika ? p.Supplier : kodOperatora) ?? "";
             using (SqlConnection cn = new SqlConnection(connection))
             {
                 cn.Open();
-                foreach (string przewoznik in punkty.Values.Select(p => wgPrzewoznika ? p.Supplier : kodOperatora).Distinct())
+                foreach (string przewoznik in punkty.Values.Select(przewoznikPunktu).Distinct())
                 {
                     using (SqlCommand cmd = new SqlCommand("delete from auk_paczkomaty where kod_operatora = @kod_operatora and przewoznik = @przewoznik", cn))
                     {
                         cmd.Parameters.AddWithValue("@kod_operatora", kodOperatora);
-                        cmd.Parameters.AddWithValue("@przewoznik", przewoznik ?? "");
+                        cmd.Parameters.AddWithValue("@przewoznik", przewoznik);
                         cmd.ExecuteNonQuery();
                     }
                 }
@@ -70,7 +72,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                         "values (@kod_operatora, @przewoznik, @kod_punktu, @nazwa, @ulica, @kod_pocztowy, @miasto, @szerokosc, @dlugosc, @opis)", cn))
                     {
                         cmd.Parameters.AddWithValue("@kod_operatora", kodOperatora);
-                        cmd.Parameters.AddWithValue("@przewoznik", (wgPrzewoznika ? p.Supplier : kodOperatora) ?? "");
+                        cmd.Parameters.AddWithValue("@przewoznik", przewoznikPunktu(p));
                         cmd.Parameters.AddWithValue("@kod_punktu", p.Id ?? "");
                         cmd.Parameters.AddWithValue("@nazwa", p.Name ?? "");
                         cmd.Parameters.AddWithValue("@ulica", p.Street ?? "");

@@ -304,10 +304,11 @@ class Session(socketserver.BaseRequestHandler):
     def execute(self, sql, params, token):
         """Runs one statement; returns its result set (if any) and DONE token."""
         cur = self.db.execute(to_sqlite(sql), params)
+        status = 0x0010 | (0x0001 if token != 0xFD else 0)
         if cur.description:
             rows = cur.fetchall()
-            return result_set([d[0] for d in cur.description], rows) + done(token, 0x0010 | (0x0001 if token != 0xFD else 0), len(rows))
-        return done(token, 0x0010 | (0x0001 if token != 0xFD else 0), max(cur.rowcount, 0), 0xC3)
+            return result_set([d[0] for d in cur.description], rows) + done(token, status, len(rows))
+        return done(token, status, max(cur.rowcount, 0), 0xC3)
 
     def batch(self, data):
         sql = data[struct.unpack_from('<I', data)[0]:].decode('utf-16le')

@@ -77,21 +77,20 @@ namespace Paczki.Tests
 
         /// <summary>
         /// While it lives, every modal window that opens on this thread is closed with the given
-        /// result, after najpierw has had it (for example to pick a list item); Odpowiedzi counts them.
+        /// result; Odpowiedzi counts them.
         /// </summary>
         public sealed class Odpowiedz : IDisposable
         {
             private readonly Timer timer = new Timer { Interval = 200 };
             public int Odpowiedzi { get; private set; }
 
-            public Odpowiedz(DialogResult odpowiedz, Action<Form> najpierw = null)
+            public Odpowiedz(DialogResult odpowiedz)
             {
                 timer.Tick += (s, e) =>
                 {
                     foreach (Form okno in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
                     {
                         Odpowiedzi++;
-                        najpierw?.Invoke(okno);
                         okno.DialogResult = odpowiedz;
                     }
                 };
