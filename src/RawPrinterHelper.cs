@@ -142,7 +142,7 @@ CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
         /// </summary>
         public static bool SendFileToPrinter(string szPrinterName, string szFileName)
         {
-            FileStream fs = new FileStream(szFileName, System.IO.FileMode.Open);
+            FileStream fs = new FileStream(szFileName, System.IO.FileMode.Open, FileAccess.Read);
             BinaryReader br = new BinaryReader(fs);
             Byte[] bytes = new byte[fs.Length];
             bool success = false;
@@ -160,7 +160,7 @@ CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
 
         /// <summary>
         /// The count is the number of chars, which matches the ANSI byte count only for single-byte
-        /// code pages. The result is always true, whatever the print outcome.
+        /// code pages. The result is that of the send, false when the printer was not reached.
         /// </summary>
         public static bool SendStringToPrinter(string szPrinterName, string szString)
         {
@@ -169,9 +169,9 @@ CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
 
             dwCount = szString.Length;
             pBytes = Marshal.StringToCoTaskMemAnsi(szString);
-            SendBytesToPrinter(szPrinterName, pBytes, dwCount);
+            bool bSuccess = SendBytesToPrinter(szPrinterName, pBytes, dwCount);
             Marshal.FreeCoTaskMem(pBytes);
-            return true;
+            return bSuccess;
         }
     }
 }

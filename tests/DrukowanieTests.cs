@@ -1,3 +1,5 @@
+using System.IO;
+using System.Windows.Forms;
 using PELSANIA.RALSAVEL.Paczki.Core;
 using Xunit;
 
@@ -39,6 +41,35 @@ namespace Paczki.Tests
             Stanowisko.UstawParametr("DrukTermEtykPaczek", "Nieznana");
 
             Assert.StartsWith("Drukarka wprowadzona w konfiguracji użytkownika [Nieznana] nie jest dostępna.", Drukuj());
+        }
+
+        [Fact]
+        public void BezZaznaczonychPaczekPokazujeKomunikat()
+        {
+            Stanowisko.Zaznacz();
+            using (var o = new Stanowisko.Odpowiedz(DialogResult.OK))
+            {
+                Assert.Equal("", Drukuj());
+                Assert.Equal(1, o.Odpowiedzi);
+            }
+        }
+
+        [Fact]
+        public void PlikOtwartyDoOdczytuIdzieNaDrukarke()
+        {
+            string plik = Path.Combine(Stanowisko.NowyFolder(), "etykieta.zpl");
+            File.WriteAllBytes(plik, Stanowisko.Etykieta(3));
+            string[] przed = Stanowisko.Pliki("Termiczna");
+
+            using (new FileStream(plik, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.True(RawPrinterHelper.SendFileToPrinter("Termiczna", plik));
+            Assert.Equal(Stanowisko.Etykieta(3), Stanowisko.Wydruki("Termiczna", przed, 1)[0]);
+        }
+
+        [Fact]
+        public void TekstNaNieznanaDrukarkeNieJestWydrukowany()
+        {
+            Assert.False(RawPrinterHelper.SendStringToPrinter("Nieznana", "^XA^FDtest^FS^XZ"));
         }
     }
 }
