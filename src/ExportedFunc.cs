@@ -90,10 +90,9 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             catch (Exception ex)
             {
                 // If the first API download already returned points, a later failure still reports
-                // the count and API error instead of the exception text. api.IloscPobranych is
-                // read again here, so it may hold a later call's count rather than ret1.
+                // the count so far and API error instead of the exception text.
                 if (ret1 > 0)
-                    return string.Format("{0}{1}", api.IloscPobranych, api.Blad);
+                    return string.Format("{0}{1}", (ret1 + ret2 + ret3 + ret4), api.Blad);
                 else
                     return ex.Message;
             }
@@ -161,17 +160,17 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                                 return string.Empty;
                             }
 
-                            // The date separator depends on the culture; only backslashes are
-                            // replaced, so other separators stay in the name.
+                            // The date separator depends on the culture; path separators in it are
+                            // replaced by dashes.
                             sciezka =
-                                parametr + @"\" + "etykieta_zbiorcza-" + DateTime.Now.ToShortDateString().Replace(@"\", "-");
+                                parametr + @"\" + "etykieta_zbiorcza-" + DateTime.Now.ToShortDateString().Replace(@"\", "-").Replace("/", "-");
                             int j = 1;
                             // Appends " (1)", " (2)" and so on until the name is free, so an
                             // earlier file of the same day is not overwritten.
                             while (File.Exists(sciezka + PodajFormatPliku(nazwaPliku)))
                             {
                                 sciezka = parametr + @"\" + "etykieta_zbiorcza-" +
-                                          DateTime.Now.ToShortDateString().Replace(@"\", "-") + @" " + "(" + j + ")";
+                                          DateTime.Now.ToShortDateString().Replace(@"\", "-").Replace("/", "-") + @" " + "(" + j + ")";
                                 j++;
                             }
                             sciezka += PodajFormatPliku(nazwaPliku);
@@ -407,9 +406,11 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
         {
             try
             {
-                FileStream oFileStream = new FileStream(nazwaPliku, FileMode.Create);
-                oFileStream.Write(plik, 0, plik.Length);
-                oFileStream.Close();
+                using (FileStream oFileStream = new FileStream(nazwaPliku, FileMode.Create))
+                {
+                    oFileStream.Write(plik, 0, plik.Length);
+                    oFileStream.Close();
+                }
                 return true;
             }
             catch (Exception)
@@ -642,9 +643,11 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             try
             {
                 uchwytSciezkaPlikuASCII = nazwaPliku;
-                FileStream oFileStream = new FileStream(uchwytSciezkaPlikuASCII, FileMode.Create);
-                oFileStream.Write(plik, 0, plik.Length);
-                oFileStream.Close();
+                using (FileStream oFileStream = new FileStream(uchwytSciezkaPlikuASCII, FileMode.Create))
+                {
+                    oFileStream.Write(plik, 0, plik.Length);
+                    oFileStream.Close();
+                }
                 return true;
             }
             catch (Exception Ex)

@@ -71,10 +71,12 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
         /// <summary>
         /// Fetches every page of /v1/points. limit starts at 1 and is then replaced by total_pages,
         /// so the loop always runs once. Example: with total_pages = 3, pages 1, 2 and 3 are
-        /// fetched. page is never reset, so a second call on the same instance fetches nothing new.
+        /// fetched. Each call starts again from page 1.
         /// </summary>
         public void CallApi()
         {
+            this.page = 1;
+            this.limit = 1;
             this.IloscPobranych = 0;
             this.Blad = "";
 
