@@ -57,8 +57,8 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             int ret3 = 0; //Poczta Polska
             int ret4 = 0;
 
-            string tripleString = "";
-            string[] separatedArray = new string[] { "INPOST", "UPS", "POCZTA", "DHL_PARCEL", "DPD", "PWR" };
+            string punktyApaczka = "";
+            string[] operatorzyApaczka = new string[] { "INPOST", "UPS", "POCZTA", "DHL_PARCEL", "DPD", "PWR" };
 
             // The test-mode flag must be set before CallApi, because it is read during the call.
             api = new RestRequester(500, context.ConnectionBuilder.ToString());
@@ -77,12 +77,12 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                 ret2 = proc.SynchronizujListePaczkomatow("RUCH");
                 ret3 = proc.SynchronizujListePaczkomatow("POCZTAPOL");
 
-                foreach (string item in separatedArray)
+                foreach (string item in operatorzyApaczka)
                 {
                     // Each carrier code is synchronised in turn; the returned string feeds the
                     // matching API call and the per-carrier counts are summed into ret4.
-                    tripleString = proc.SynchronizujListePuntkowApaczka(item);
-                    api.PunktyApaczka(tripleString);
+                    punktyApaczka = proc.SynchronizujListePuntkowApaczka(item);
+                    api.PunktyApaczka(punktyApaczka);
                     ret4 += api.IloscPobranych;
                 }
                 return string.Format("{0}{1}", (ret1 + ret2 + ret3 + ret4), api.Blad);
@@ -112,7 +112,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             
             string sciezka = string.Empty;
             string shipXZbiorczeEtykiety = "Nie";
-            string nazwaPliku = "";
+            string formatEtykiety = "";
             string parametr = 
                 proc.PodajParametrUzytkownikaMag("PdfKatalog");
             byte[] plik = null;
@@ -147,7 +147,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                             if (string.IsNullOrEmpty(parametr))
                                 return string.Empty;
 
-                            proc.PobierzEtykiete(0, out plik, out nazwaPliku);
+                            proc.PobierzEtykiete(0, out plik, out formatEtykiety);
                             if (plik == null)
                             {
                                 // zapisPlikuEtykietyPowiodl is still false at this point, so this
@@ -167,17 +167,17 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                             int j = 1;
                             // Appends " (1)", " (2)" and so on until the name is free, so an
                             // earlier file of the same day is not overwritten.
-                            while (File.Exists(sciezka + PodajFormatPliku(nazwaPliku)))
+                            while (File.Exists(sciezka + PodajFormatPliku(formatEtykiety)))
                             {
                                 sciezka = parametr + @"\" + "etykieta_zbiorcza-" +
                                           DateTime.Now.ToShortDateString().Replace(@"\", "-").Replace("/", "-") + @" " + "(" + j + ")";
                                 j++;
                             }
-                            sciezka += PodajFormatPliku(nazwaPliku);
-                            zapisPlikuEtykietyPowiodl = ZapiszPlikEtykiety2(sciezka, plik);
+                            sciezka += PodajFormatPliku(formatEtykiety);
+                            zapisPlikuEtykietyPowiodl = ZapiszPlikEtykiety(sciezka, plik);
                             // PDF or an unsaved file ends here with an optional folder prompt;
                             // only a saved ZPL goes on to the thermal printer.
-                            if (nazwaPliku.ToLower().StartsWith("pdf") || !File.Exists(sciezka))
+                            if (formatEtykiety.ToLower().StartsWith("pdf") || !File.Exists(sciezka))
                             {
                                 if (zapisPlikuEtykietyPowiodl)
                                 {
@@ -192,14 +192,14 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                         }
                         else //Jeżeli parametr jest inny to pobrać jedna etykiete do paczki, zapisać je folderu tymczasowego i wyświetlić wszystkie
                         {
-                            string nazwaPdf = string.Empty;
+                            string zapisanyPlik = string.Empty;
                             foreach (DataRow r in zaznaczone.Rows)
                             {
                                 i += 1;
-                                proc.PobierzEtykiete(Convert.ToInt32(r["ID_PACZKI"]), out plik, out nazwaPliku);
+                                proc.PobierzEtykiete(Convert.ToInt32(r["ID_PACZKI"]), out plik, out formatEtykiety);
                                 // A folder is asked for only when PDF labels need one and none is
                                 // configured.
-                                if (nazwaPliku.ToLower().StartsWith("pdf") && string.IsNullOrEmpty(parametr))
+                                if (formatEtykiety.ToLower().StartsWith("pdf") && string.IsNullOrEmpty(parametr))
                                 {
                                     parametr = SprawdzDostepnoscFolderu(Kom, proc, parametr);
                                     if (string.IsNullOrEmpty(parametr))
@@ -207,26 +207,26 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                                 }
                                 // A configured folder that no longer exists is replaced by a new
                                 // temporary folder for PDFs.
-                                if (nazwaPliku.ToLower().StartsWith("pdf") && !string.IsNullOrEmpty(parametr) &&
+                                if (formatEtykiety.ToLower().StartsWith("pdf") && !string.IsNullOrEmpty(parametr) &&
                                     !Directory.Exists(parametr))
-                                    parametr = FileFolderTools.TryToCreateTmpFolder(Path.Combine(Guid.NewGuid().ToString(), idUzytkownika.ToString()), null);
+                                    parametr = FileFolderTools.TryToCreateTmpFolder(Path.Combine(Guid.NewGuid().ToString(), idUzytkownika), null);
 
                                 // The path is built before the null check, so a missing label
                                 // stops the loop without writing, and earlier labels are kept.
-                                sciezka = UstalNazwePliku(parametr, r["KONTRAHENT"].ToString(), r["NR_PACZKI"].ToString(), r["ID_PACZKI"].ToString(), nazwaPliku);
+                                sciezka = UstalNazwePliku(parametr, r["KONTRAHENT"].ToString(), r["NR_PACZKI"].ToString(), r["ID_PACZKI"].ToString(), formatEtykiety);
                                 if (plik == null)
                                     break;
 
-                                if (nazwaPliku.ToLower().StartsWith("pdf"))
-                                    zapisPlikuEtykietyPowiodl = ZapiszPlikEtykiety2(sciezka, plik);
+                                if (formatEtykiety.ToLower().StartsWith("pdf"))
+                                    zapisPlikuEtykietyPowiodl = ZapiszPlikEtykiety(sciezka, plik);
                                 else
                                 {
                                     // ZPL files are saved through the utility, which returns the
-                                    // final path in nazwaPdf; only files that exist are queued for
+                                    // final path in zapisanyPlik; only files that exist are queued for
                                     // printing.
-                                    if (RalsavelUtils.ZapiszPlikEtykietyTemp(sciezka, plik, PodajFormatPliku(nazwaPliku), ref nazwaPdf))
-                                        if (File.Exists(nazwaPdf))
-                                            pliki.Add(nazwaPdf);
+                                    if (RalsavelUtils.ZapiszPlikEtykietyTemp(sciezka, plik, PodajFormatPliku(formatEtykiety), ref zapisanyPlik))
+                                        if (File.Exists(zapisanyPlik))
+                                            pliki.Add(zapisanyPlik);
                                 }
                             }                            
                             // Any queued ZPL file sends the run to printing, and the folder prompt
@@ -247,19 +247,19 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                 else if (zaznaczone.Rows.Count == 1)
                 {
                     #region Pojedyncza etykieta
-                    string nazwaPdf = string.Empty;
-                    string nazwaPdf2 = string.Empty;
-                    proc.PobierzEtykiete(Convert.ToInt32(zaznaczone.Rows[0]["ID_PACZKI"]), out plik, out nazwaPliku);
+                    string zapisanyPlik = string.Empty;
+                    string formatPliku = string.Empty;
+                    proc.PobierzEtykiete(Convert.ToInt32(zaznaczone.Rows[0]["ID_PACZKI"]), out plik, out formatEtykiety);
 
                     // Only "pdf" and "zpl" are passed on, so UstalNazwePliku and the save routine
                     // see a normalised format.
-                    if (nazwaPliku.ToLower().StartsWith("pdf"))
+                    if (formatEtykiety.ToLower().StartsWith("pdf"))
                     {
-                        nazwaPdf2 = "pdf";
+                        formatPliku = "pdf";
                     }
                     else
                     {
-                        nazwaPdf2 = "zpl";
+                        formatPliku = "zpl";
                     }
                     // The folder is asked for even when the download returned nothing; a cancelled
                     // choice leaves it empty and UstalNazwePliku then returns an empty path.
@@ -271,31 +271,31 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                         // instead of customer and parcel number.
                         if (zaznaczone.Rows[0]["KOD_OPERATORA"].ToString() != "POCZTAPOL")
                         {
-                            sciezka = UstalNazwePliku(parametr, zaznaczone.Rows[0]["KONTRAHENT"].ToString(), zaznaczone.Rows[0]["NR_PACZKI"].ToString(), zaznaczone.Rows[0]["ID_PACZKI"].ToString(), nazwaPdf2);
+                            sciezka = UstalNazwePliku(parametr, zaznaczone.Rows[0]["KONTRAHENT"].ToString(), zaznaczone.Rows[0]["NR_PACZKI"].ToString(), zaznaczone.Rows[0]["ID_PACZKI"].ToString(), formatPliku);
                         }
                         else
                         {
-                            sciezka = UstalNazwePliku(parametr, ("etykieta_zbiorcza_" + zaznaczone.Rows[0]["ID_WYSLANE"].ToString()), zaznaczone.Rows[0]["DATA_NADANIA"].ToString(), zaznaczone.Rows[0]["ID_PACZKI"].ToString(), nazwaPdf2);
+                            sciezka = UstalNazwePliku(parametr, ("etykieta_zbiorcza_" + zaznaczone.Rows[0]["ID_WYSLANE"].ToString()), zaznaczone.Rows[0]["DATA_NADANIA"].ToString(), zaznaczone.Rows[0]["ID_PACZKI"].ToString(), formatPliku);
                         }
                         
                         //np. naklejki w formacie pdf - funkcja otwiera przeglądarkę z pobraną etykietą
-                        if (nazwaPdf2 != "zpl")
+                        if (formatPliku != "zpl")
                         {
-                            if (RalsavelUtils.ZapiszPlikEtykietyTemp(sciezka, plik, nazwaPdf2, ref nazwaPdf))
-                                if (File.Exists(nazwaPdf))
-                                    if (nazwaPdf2 != "zpl")
+                            if (RalsavelUtils.ZapiszPlikEtykietyTemp(sciezka, plik, formatPliku, ref zapisanyPlik))
+                                if (File.Exists(zapisanyPlik))
+                                    if (formatPliku != "zpl")
                                     {
                                         if (Kom.Pytanie("Czy otworzyć plik etykiety?"))
-                                            System.Diagnostics.Process.Start(nazwaPdf);
+                                            System.Diagnostics.Process.Start(zapisanyPlik);
                                     }
                         }
                         else
                         {
                             //np. naklejki w formacie zpl
-                            if (RalsavelUtils.ZapiszPlikEtykietyTemp(sciezka, plik, nazwaPdf2, ref nazwaPdf))
-                                if (File.Exists(nazwaPdf))
+                            if (RalsavelUtils.ZapiszPlikEtykietyTemp(sciezka, plik, formatPliku, ref zapisanyPlik))
+                                if (File.Exists(zapisanyPlik))
                                 {
-                                    pliki.Add(nazwaPdf);
+                                    pliki.Add(zapisanyPlik);
 
                                     //pobranie nazwy drukarki
                                     return SprawdzDrukarkeTermicznaIDrukuj(pliki, context);
@@ -324,7 +324,6 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             ProcedurySkladowane proc = new ProcedurySkladowane(context);
 
             string formatNiedostepnejDrukarki = "Drukarka wprowadzona w konfiguracji użytkownika [{0}] nie jest dostępna.\r\nWyczyść nazwę drukarki w konfiguracji i ponownie wywołaj pobranie etykiet aby wybrać z listy nową drukarkę";
-            string tekstNiedostepnejDrukarki = string.Empty;
             string ustawienie = proc.PodajParametrUzytkownikaMag("DrukTermEtykPaczek");
 
             if (string.IsNullOrEmpty(ustawienie))
@@ -339,8 +338,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             // is.
             if (!PrintTools.SprawdzDostepnoscDrukarki(ustawienie))
             {
-                tekstNiedostepnejDrukarki = string.Format(formatNiedostepnejDrukarki, ustawienie);
-                return tekstNiedostepnejDrukarki;
+                return string.Format(formatNiedostepnejDrukarki, ustawienie);
             }
 
             // Files are sent in list order, one print job each.
@@ -362,9 +360,9 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             string sciezka = string.Empty;
             string parametr = proc.PodajParametrUzytkownikaMag("PdfKatalog");
             byte[] plik = null;
-            string nazwaPliku = string.Empty;
+            string blad = string.Empty;
                         
-            plik = proc.PobierzProtokolOdbioru(out nazwaPliku);
+            plik = proc.PobierzProtokolOdbioru(out blad);
 
             if (plik != null)
             {
@@ -374,13 +372,13 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                 sciezka = "Protokół - " + RalsavelUtils.UsunZnakiSpecjalne(DateTime.Now.ToShortDateString()) + ".pdf";                
                 string pelnaSciezka = Path.Combine(parametr, sciezka);
 
-                if (ZapiszPlikEtykiety2(pelnaSciezka, plik) && File.Exists(pelnaSciezka))
+                if (ZapiszPlikEtykiety(pelnaSciezka, plik) && File.Exists(pelnaSciezka))
                     if (Kom.Pytanie("Czy otworzyć protokół?"))
                         System.Diagnostics.Process.Start(pelnaSciezka);
             }
 
-            // The caller receives the file name from the stored procedure, not the saved path.
-            return nazwaPliku;
+            // The caller receives the error text of the download, empty when it did not fail.
+            return blad;
         }
 
         /// <summary>
@@ -402,7 +400,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
         /// Returns false on any failure, including a null array, so callers check the result
         /// instead of catching. FileMode.Create overwrites an existing file.
         /// </summary>
-        private static bool ZapiszPlikEtykiety2(string nazwaPliku, byte[] plik)
+        private static bool ZapiszPlikEtykiety(string nazwaPliku, byte[] plik)
         {
             try
             {
@@ -427,25 +425,25 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
         private static string UstalNazwePliku(string folder, string nazwaKontrahenta, string nrPaczkiZew, string nrPaczkiWew, string formatEtykiety)
         {
             RALSAVEL.Common.Utils.Utils RalsavelUtils = new RALSAVEL.Common.Utils.Utils();            
-            string nazwaFolder = string.Empty;
+            string nazwaPliku = string.Empty;
             string nazwaPlikuFull = string.Empty;
             int i = 1;
 
             if (string.IsNullOrEmpty(nazwaKontrahenta) && !string.IsNullOrEmpty(nrPaczkiZew))
-                nazwaFolder = nrPaczkiZew + "nr wewn " + nrPaczkiWew + PodajFormatPliku(formatEtykiety);
+                nazwaPliku = nrPaczkiZew + "nr wewn " + nrPaczkiWew + PodajFormatPliku(formatEtykiety);
             else if (string.IsNullOrEmpty(nazwaKontrahenta) && string.IsNullOrEmpty(nrPaczkiZew))
-                nazwaFolder = "Nr wewn " + nrPaczkiWew + PodajFormatPliku(formatEtykiety);
+                nazwaPliku = "Nr wewn " + nrPaczkiWew + PodajFormatPliku(formatEtykiety);
             else
-                nazwaFolder = RalsavelUtils.UsunZnakiSpecjalne(nazwaKontrahenta) + " - " + nrPaczkiZew + PodajFormatPliku(formatEtykiety);
+                nazwaPliku = RalsavelUtils.UsunZnakiSpecjalne(nazwaKontrahenta) + " - " + nrPaczkiZew + PodajFormatPliku(formatEtykiety);
             
             if (!string.IsNullOrEmpty(folder))
-                nazwaPlikuFull = Path.Combine(folder, nazwaFolder);
+                nazwaPlikuFull = Path.Combine(folder, nazwaPliku);
 
             // With an empty folder the path stays empty, File.Exists returns false, and the loop
             // ends at once.
             while (File.Exists(nazwaPlikuFull))
             {
-                nazwaPlikuFull = Path.Combine(folder, i + " - " + nazwaFolder);
+                nazwaPlikuFull = Path.Combine(folder, i + " - " + nazwaPliku);
                 i++;
             }
 
@@ -464,7 +462,6 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             string drukarkaZPL = string.Empty;
             string shipXZbiorczeEtykiety = "Nie";
             string formatNiedostepnejDrukarki = "Drukarka wprowadzona w konfiguracji użytkownika [{0}] nie jest dostępna.\r\nWyczyść nazwę drukarki w konfiguracji i ponownie wywołaj pobranie etykiet aby wybrać z listy nową drukarkę";
-            string tekstNiedostepnejDrukarki = string.Empty;
             byte[] plik = null;
             List<string> listaPlikow = new List<string>();
 
@@ -491,7 +488,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             {
                 // Each call works in a fresh temporary folder named after a new GUID and the user
                 // id.
-                folder = FileFolderTools.TryToCreateTmpFolder(Path.Combine(Guid.NewGuid().ToString(), idUzytkownika.ToString()), null);
+                folder = FileFolderTools.TryToCreateTmpFolder(Path.Combine(Guid.NewGuid().ToString(), idUzytkownika), null);
 
                 // Removes files from before today from the temporary folder.
                 FileFolderTools.RemoveFilesAndFolder(FileFolderTools.GetPreviousFiles(folder, "*.pdf", DateTime.Now.Date, null), false);
@@ -539,7 +536,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
 
                         fm.SetText("Zapisywanie plików tymczasowych...", "").Show();
                         //Wszystkie etykiety będą w jednym pliku tekstowym. ZPL i pdf.
-                        zapisPlikuEtykietyPowiodl = ZapiszPlikEtykietyV3(folder, sciezka, plik);
+                        zapisPlikuEtykietyPowiodl = ZapiszPlikEtykietyZWyjatkiem(folder, sciezka, plik);
                         if (zapisPlikuEtykietyPowiodl)
                             listaPlikow.Add(sciezka);
                     }
@@ -553,7 +550,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                             if (plik == null)
                                 break;
 
-                            if (ZapiszPlikEtykiety2(sciezka, plik))
+                            if (ZapiszPlikEtykiety(sciezka, plik))
                                 listaPlikow.Add(sciezka);
                         }
                     }
@@ -584,7 +581,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                     }
 
                     fm.SetText("Zapisywanie plików tymczasowych...", "").Show();
-                    zapisPlikuEtykietyPowiodl = ZapiszPlikEtykiety2(sciezka, plik);
+                    zapisPlikuEtykietyPowiodl = ZapiszPlikEtykiety(sciezka, plik);
                     if (zapisPlikuEtykietyPowiodl)
                         listaPlikow.Add(sciezka);
                     #endregion
@@ -611,8 +608,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
 
                     if (!PrintTools.SprawdzDostepnoscDrukarki(drukarkaZPL))
                     {
-                        tekstNiedostepnejDrukarki = string.Format(formatNiedostepnejDrukarki, drukarkaZPL);
-                        return tekstNiedostepnejDrukarki;
+                        return string.Format(formatNiedostepnejDrukarki, drukarkaZPL);
                     }
 
                     //--- Puszczenie etykiet na drukarkę wybraną przez operatora
@@ -637,13 +633,11 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             return string.Empty;
         }
         
-        private static bool ZapiszPlikEtykietyV3(string folder, string nazwaPliku, byte[] plik)
+        private static bool ZapiszPlikEtykietyZWyjatkiem(string folder, string nazwaPliku, byte[] plik)
         {
-            string uchwytSciezkaPlikuASCII = string.Empty;
             try
             {
-                uchwytSciezkaPlikuASCII = nazwaPliku;
-                using (FileStream oFileStream = new FileStream(uchwytSciezkaPlikuASCII, FileMode.Create))
+                using (FileStream oFileStream = new FileStream(nazwaPliku, FileMode.Create))
                 {
                     oFileStream.Write(plik, 0, plik.Length);
                     oFileStream.Close();
@@ -652,7 +646,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             }
             catch (Exception Ex)
             {
-                throw new Exception(@"Błąd zapisywania danych do pliku " + uchwytSciezkaPlikuASCII, Ex);
+                throw new Exception(@"Błąd zapisywania danych do pliku " + nazwaPliku, Ex);
             }
         }
     }
