@@ -81,7 +81,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                 {
                     // Each carrier code is synchronised in turn; the returned string feeds the
                     // matching API call and the per-carrier counts are summed into ret4.
-                    punktyApaczka = proc.SynchronizujListePuntkowApaczka(item);
+                    punktyApaczka = proc.SynchronizujListePunktowApaczka(item);
                     api.PunktyApaczka(punktyApaczka);
                     ret4 += api.IloscPobranych;
                 }

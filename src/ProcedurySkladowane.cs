@@ -319,7 +319,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
             }
         }
         
-        public string SynchronizujListePuntkowApaczka(string kodOperatora)
+        public string SynchronizujListePunktowApaczka(string kodOperatora)
         {
             string result = "";
             try
