@@ -20,7 +20,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
         {
             if (L.Count > 0)
             {
-                string x = Path.GetDirectoryName(L.First().ToString());
+                string folder = Path.GetDirectoryName(L.First());
                 try
                 {
                     foreach (String _file in L)
@@ -28,10 +28,10 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                         File.Delete(_file);
                     }
 
-                    if (Directory.GetFiles(x).Count() == 0)
+                    if (Directory.GetFiles(folder).Count() == 0)
                     {
                         if (RemoveFolder == true)
-                            Directory.Delete(x);
+                            Directory.Delete(folder);
                     }
                 }
                 catch { }
@@ -52,7 +52,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
 
             try
             {
-                if (Directory.Exists(_Level0Path).Equals(false))
+                if (!Directory.Exists(_Level0Path))
                     Directory.CreateDirectory(_Level0Path);
 
                 return _Level0Path;

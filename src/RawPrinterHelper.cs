@@ -14,20 +14,20 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
     {
         public static List<string> ListaDostepnychDrukarek()
         {
-            List<string> IL = new List<string>();
+            List<string> drukarki = new List<string>();
             try
             {
                 foreach (var item in PrinterSettings.InstalledPrinters)
                 {
-                    IL.Add(item.ToString());
+                    drukarki.Add(item.ToString());
                 }
-                return IL;
+                return drukarki;
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Błąd podczas pobierania listy drukarek:\r\n" + ex.Message, "Błąd", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            return IL;
+            return drukarki;
         }
 
         public static bool SprawdzDostepnoscDrukarki(string _printerName)

@@ -132,9 +132,7 @@ namespace PELSANIA.RALSAVEL.Paczki.Core
                 var p = root.Children().ToList()[0];
                 foreach (var item in p.Children().ToList())
                 {
-                    var c = item.First;
-                    var lista = JsonConvert.DeserializeObject<Core.PointData>(c.ToString());
-                    jpApaczka.AddRowApaczka(lista);
+                    jpApaczka.AddRowApaczka(JsonConvert.DeserializeObject<PointData>(item.First.ToString()));
                 }
 
                 this.IloscPobranych = jpApaczka.InsertIntoDB(true, "APACZKA");
